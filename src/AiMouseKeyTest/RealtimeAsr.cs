@@ -207,7 +207,7 @@ namespace AiMouseKeyTest
             // （免得 task-finished 这里再 commit 一次或重复叠加）。
             if (end && sid > 0) CommitCurrent();
 
-            _lastText = _committed + _curText;
+            _lastText = JoinSentence(_committed, _curText);
             // Nothing is raised until some text exists.
             if (_lastText.Length == 0) return;
             Raise(OnPartial, _lastText);

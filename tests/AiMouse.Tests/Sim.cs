@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -23,6 +25,15 @@ namespace AiMouse.Tests
             string dir = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(dir, "AiMouse.sln"))) dir = Path.GetDirectoryName(dir);
             return dir;
+        }
+
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
         }
 
         /// <summary>Writes tests/mouse.ini with the given keys changed, and points AIMOUSE_SIM at it.</summary>
