@@ -140,7 +140,7 @@ internal static class AsrStandIn
             sentence++;
             Console.WriteLine("识别 " + sentence + "：" + text);
             await Send(ws, Header(taskId, "result-generated", "") + ",\"payload\":{\"output\":{\"sentence\":{\"sentence_id\":" + sentence
-                + ",\"begin_time\":0,\"end_time\":" + endMs + ",\"text\":\"" + Escape(text) + "\",\"sentence_end\":true}}}}");
+                + ",\"begin_time\":0,\"end_time\":" + endMs + ",\"text\":\"" + StandInJson.Escape(text) + "\",\"sentence_end\":true}}}}");
         }
         await Send(ws, Header(taskId, "task-finished", "") + ",\"payload\":{\"output\":{}}}");
     }
@@ -148,12 +148,12 @@ internal static class AsrStandIn
     private static Task Fail(WebSocket ws, string taskId, string code, string message)
     {
         Console.WriteLine("任务失败：" + code + " " + message);
-        return Send(ws, Header(taskId, "task-failed", ",\"error_code\":\"" + code + "\",\"error_message\":\"" + Escape(message) + "\"") + ",\"payload\":{}}");
+        return Send(ws, Header(taskId, "task-failed", ",\"error_code\":\"" + code + "\",\"error_message\":\"" + StandInJson.Escape(message) + "\"") + ",\"payload\":{}}");
     }
 
     private static string Header(string taskId, string ev, string more)
     {
-        return "{\"header\":{\"task_id\":\"" + Escape(taskId) + "\",\"event\":\"" + ev + "\"" + more + "}";
+        return "{\"header\":{\"task_id\":\"" + StandInJson.Escape(taskId) + "\",\"event\":\"" + ev + "\"" + more + "}";
     }
 
     private static Task Send(WebSocket ws, string json)
@@ -180,17 +180,5 @@ internal static class AsrStandIn
             w.Write(pcm.Length);
             w.Write(pcm);
         }
-    }
-
-    private static string Escape(string s)
-    {
-        var sb = new StringBuilder();
-        foreach (char c in s)
-        {
-            if (c == '"' || c == '\\') sb.Append('\\').Append(c);
-            else if (c < 0x20) sb.Append("\\u").Append(((int)c).ToString("x4"));
-            else sb.Append(c);
-        }
-        return sb.ToString();
     }
 }
