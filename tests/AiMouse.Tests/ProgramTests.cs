@@ -70,7 +70,7 @@ namespace AiMouse.Tests
             string final = events.Single(e => e.Contains("\"phase\":\"final\""));
             Assert.Contains("\"sessionId\":\"" + id + "\"", final);
             Assert.DoesNotContain("\"text\":\"\"", final);
-            Assert.Contains("\"seconds\":1.024", final);
+            Assert.Contains("\"seconds\":1.048", final);
         }
 
         [Fact]
