@@ -238,7 +238,7 @@ internal sealed class VoicePipeClient
         queueSignal.Set();
     }
 
-    private static string Escape(string s)
+    internal static string Escape(string s)
     {
         // A null value becomes an empty JSON string.
         if (s == null) return "";

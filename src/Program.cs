@@ -55,7 +55,7 @@ internal static class Program
         if (req == "status")
         {
             if (!mouse.Connected) return "{\"ok\":false,\"status\":\"disconnected\"}";
-            return "{\"ok\":true,\"status\":\"connected\",\"name\":\"" + mouse.DeviceName.Replace("\\", "\\\\").Replace("\"", "\\\"")
+            return "{\"ok\":true,\"status\":\"connected\",\"name\":\"" + VoicePipeClient.Escape(mouse.DeviceName)
                 + "\",\"address\":\"" + mouse.AddressText + "\",\"battery\":" + mouse.LastBattery + "}";
         }
         if (req == "battery")
