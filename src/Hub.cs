@@ -89,12 +89,16 @@ internal sealed class VoicePipeClient
         try
         {
             var buf = new byte[4096];
+            var chars = new char[4096];
+            var utf8 = Encoding.UTF8.GetDecoder();
             var acc = new StringBuilder();
             while (running && connected && p.IsConnected)
             {
                 int n = p.Read(buf, 0, buf.Length);
                 if (n <= 0) break;
-                acc.Append(Encoding.UTF8.GetString(buf, 0, n));
+                // The decoder keeps the bytes of a character split across two reads until the
+                // rest arrives.
+                acc.Append(chars, 0, utf8.GetChars(buf, 0, n, chars, 0));
                 string s = acc.ToString();
                 int idx;
                 // Each complete line ending in a newline is one ack. Text after the last newline
@@ -153,20 +157,21 @@ internal sealed class VoicePipeClient
                   mReason.Success ? Regex.Unescape(mReason.Groups[1].Value) : "",
                   asr, ackTarget);
         }
-        catch { }
+        catch (Exception e) { log("处理 ack 失败：" + e.Message); }
     }
 
     private void WriterLoop()
     {
         while (running)
         {
-            // The timeout lets the loop re-check running. It also drains queued lines whose Set
-            // calls merged into one signal.
+            // The timeout lets the loop re-check running.
             queueSignal.WaitOne(500);
             string line = null;
             lock (queueLock)
             {
                 if (queue.Count > 0) line = queue.Dequeue();
+                // Lines whose Set calls merged into one signal are written without waiting again.
+                if (queue.Count > 0) queueSignal.Set();
             }
             if (line == null) continue;
             NamedPipeClientStream p;
@@ -193,7 +198,7 @@ internal sealed class VoicePipeClient
             if (connected) log("语音管道断开，等待重连");
             // The reference check keeps a reader or writer that still holds an older pipe from
             // clearing a newer pipe that ConnectLoop has already stored.
-            lock (pipeLock) { if (ReferenceEquals(pipe, p)) pipe = null; connected = false; }
+            lock (pipeLock) { if (ReferenceEquals(pipe, p)) { pipe = null; connected = false; } }
             try { p.Dispose(); } catch { }
         }
         catch { }

@@ -435,7 +435,8 @@ namespace AiMouseKeyTest
                 {
                     if (parsed && cAddr == targetAddress)
                     {
-                        score += 1;
+                        // Above adapter, pairing and name together, so the exact match leads.
+                        score += 8;
                     }
                 }
                 // 设备 id 中含当前适配器地址的条目优先
@@ -712,8 +713,8 @@ namespace AiMouseKeyTest
             }
             // A first enumeration of the vendor service can come back without the command
             // characteristic; its cache entry is dropped so the second pass queries the device
-            // again instead of reusing the empty list. Notifications attached in the first pass
-            // may be attached a second time here.
+            // again instead of reusing the empty list. Characteristics already subscribed in the
+            // first pass are skipped, so no notification is attached twice.
             if (commandChar == null)
             {
                 Info("厂商特征为空，读完电量后重试一次…");
@@ -725,7 +726,15 @@ namespace AiMouseKeyTest
                 }
                 foreach (var c in Characteristics(vendorService))
                 {
-                    TakeVendorCharacter(c);
+                    bool attached;
+                    lock (gate)
+                    {
+                        attached = subscribed.Exists(delegate(NotifySubscription x) { return x.Characteristic.Uuid == c.Uuid; });
+                    }
+                    if (!attached)
+                    {
+                        TakeVendorCharacter(c);
+                    }
                 }
             }
             if (commandChar == null)

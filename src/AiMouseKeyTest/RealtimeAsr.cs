@@ -65,9 +65,11 @@ namespace AiMouseKeyTest
                     throw new InvalidOperationException("缺少语音识别配置（endpoint/apiKey）");
                 }
                 taskId = Guid.NewGuid().ToString();
-                // Sentence state is cleared on every connect, so one instance can be reconnected
-                // without mixing text from earlier tasks.
+                // Sentence and task state are cleared on every connect, and the earlier socket is
+                // closed, so one instance can be reconnected without mixing in earlier tasks.
                 _committed = ""; _curText = ""; _curSid = 0; _committedThrough = 0; _lastText = "";
+                started = false; finished = false; failed = false; ConnectFailed = false;
+                Dispose();
                 ws = new ClientWebSocket();
                 ws.Options.SetRequestHeader("Authorization", "Bearer " + apiKey);
                 await ws.ConnectAsync(new Uri(url), CancellationToken.None);

@@ -55,6 +55,10 @@ namespace AiMouse.Tests
                     Assert.Equal(expected, await final.Task.WaitAsync(TimeSpan.FromSeconds(20)));
                     Assert.NotEmpty(expected);
                     Assert.Equal(expected, partials[partials.Count - 1]);
+
+                    // A reconnected instance starts its new task unfinished.
+                    await asr.ConnectAsync();
+                    Assert.False(asr.Finished);
                 }
 
                 var wrongKey = new RealtimeAsr("ws://127.0.0.1:" + port + "/", "sk-wrong", null);

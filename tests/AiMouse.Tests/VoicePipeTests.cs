@@ -52,6 +52,20 @@ namespace AiMouse.Tests
         }
 
         [Fact]
+        public void WritesEventsSentTogetherWithoutDelay()
+        {
+            VoicePipeClient client = pipe.Value.Item1;
+            // The writer is still busy with a long text when the next events come, so their
+            // signals merge.
+            client.SendEvent("partial", "b", new string('x', 1 << 20));
+            for (int i = 0; i < 8; i++) client.SendEvent("partial", "b" + i, "");
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            Assert.Contains("\"b\"", pipe.Value.Item2.ReadLine());
+            for (int i = 0; i < 8; i++) Assert.Contains("\"b" + i + "\"", pipe.Value.Item2.ReadLine());
+            Assert.True(clock.ElapsedMilliseconds < 1000, clock.ElapsedMilliseconds + " ms");
+        }
+
+        [Fact]
         public void ParsesAcks()
         {
             pipe.Value.Item3.WriteLine("{\"ok\":true,\"endpoint\":\"ws://h/\",\"apiKey\":\"k\"}");
