@@ -130,34 +130,34 @@ namespace AiMouseKeyTest
                         return OpenByScan(scanMs, timeoutMs, pending, null);
                     }
                     InfoStatic(pending, "按指定地址尝试 " + FormatAddress(directAddress));
-                    var dev0 = Wait(BluetoothLEDevice.FromBluetoothAddressAsync(directAddress), timeoutMs);
+                    var directDevice = Wait(BluetoothLEDevice.FromBluetoothAddressAsync(directAddress), timeoutMs);
                     // Creating the device object can fail while the mouse sleeps; one
                     // advertisement from it, waited for up to 4 s, is taken as a sign it is awake
                     // before a single retry.
-                    if (dev0 == null && WaitForAdvertisement(directAddress, 4000))
+                    if (directDevice == null && WaitForAdvertisement(directAddress, 4000))
                     {
                         InfoStatic(pending, "收到广播，重试…");
-                        dev0 = Wait(BluetoothLEDevice.FromBluetoothAddressAsync(directAddress), timeoutMs);
+                        directDevice = Wait(BluetoothLEDevice.FromBluetoothAddressAsync(directAddress), timeoutMs);
                     }
-                    if (dev0 == null)
+                    if (directDevice == null)
                     {
                         InfoStatic(pending, "无法创建设备对象（请唤醒鼠标、确认在蓝牙模式、必要时重新配对）");
                         return null;
                     }
-                    var services = Wait(dev0.GetGattServicesAsync(BluetoothCacheMode.Uncached), Math.Max(timeoutMs, 8000));
+                    var services = Wait(directDevice.GetGattServicesAsync(BluetoothCacheMode.Uncached), Math.Max(timeoutMs, 8000));
                     if (services == null || services.Status != GattCommunicationStatus.Success || services.Services == null)
                     {
                         InfoStatic(pending, "枚举 GATT 服务失败：" + (services == null ? "timeout" : services.Status.ToString()));
-                        try { dev0.Dispose(); } catch { /* ignore */ }
+                        try { directDevice.Dispose(); } catch { /* ignore */ }
                         return null;
                     }
                     // The direct-address path has no name to go on, so the default name is used.
-                    var tRaw = new BleTransport(dev0, directAddress, "YUN Mouse", pending);
-                    if (tRaw.Initialize(services.Services))
+                    var directTransport = new BleTransport(directDevice, directAddress, "YUN Mouse", pending);
+                    if (directTransport.Initialize(services.Services))
                     {
-                        return tRaw;
+                        return directTransport;
                     }
-                    tRaw.Dispose();
+                    directTransport.Dispose();
                     return null;
                 }
                 ulong targetAddress;
@@ -673,7 +673,7 @@ namespace AiMouseKeyTest
                 {
                     if (s.Uuid == VendorServiceUuid)
                     {
-                        TakeVendorCharacter(c);
+                        TakeVendorCharacteristic(c);
                     }
                     else if (s.Uuid == BatteryServiceUuid)
                     {
@@ -733,7 +733,7 @@ namespace AiMouseKeyTest
                     }
                     if (!attached)
                     {
-                        TakeVendorCharacter(c);
+                        TakeVendorCharacteristic(c);
                     }
                 }
             }
@@ -779,7 +779,7 @@ namespace AiMouseKeyTest
             return true;
         }
 
-        void TakeVendorCharacter(GattCharacteristic ch)
+        void TakeVendorCharacteristic(GattCharacteristic ch)
         {
             Info("0xFFF0 特征 " + ch.Uuid + " props=" + ch.CharacteristicProperties);
             if (ch.Uuid == VendorCommandUuid)
@@ -841,7 +841,7 @@ namespace AiMouseKeyTest
                 Info("设备信息：" + sb);
             }
         }
-        #endregion 方法
+        #endregion 公开方法
 
         #region 读写
         public int ReadBattery()
@@ -885,19 +885,19 @@ namespace AiMouseKeyTest
 
         public int ReadDpi()
         {
-            GattCharacteristic main = commandChar;
-            if (main == null)
+            GattCharacteristic ch = commandChar;
+            if (ch == null)
             {
                 return -1;
             }
             try
             {
-                GattReadResult first = Wait(main.ReadValueAsync(BluetoothCacheMode.Uncached), 4000);
-                if (first == null || first.Status != GattCommunicationStatus.Success)
+                GattReadResult r = Wait(ch.ReadValueAsync(BluetoothCacheMode.Uncached), 4000);
+                if (r == null || r.Status != GattCommunicationStatus.Success)
                 {
                     return -1;
                 }
-                byte[] data = ToArray(first.Value);
+                byte[] data = ToArray(r.Value);
                 if (data == null)
                 {
                     return -1;
@@ -1520,7 +1520,7 @@ namespace AiMouseKeyTest
         }
         #endregion 辅助
 
-        #region 触发
+        #region 释放
         public void Dispose()
         {
             if (disposed)
@@ -1633,6 +1633,6 @@ namespace AiMouseKeyTest
             public TypedEventHandler<GattCharacteristic, GattValueChangedEventArgs> Handler;
         }
         #endregion 私有类
-        #endregion 触发
+        #endregion 释放
     }
 }
