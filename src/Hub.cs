@@ -1,10 +1,7 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO.Pipes;
-using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Text;
 using System.Text.RegularExpressions;

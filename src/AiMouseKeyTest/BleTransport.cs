@@ -1171,10 +1171,9 @@ namespace AiMouseKeyTest
 
         void Info(string message)
         {
-            string line = message;
             lock (gate)
             {
-                history.Add(line);
+                history.Add(message);
                 // History keeps the newest 60 lines; older ones drop from the front.
                 if (history.Count > LogHistory)
                 {
@@ -1188,7 +1187,7 @@ namespace AiMouseKeyTest
             {
                 try
                 {
-                    c(line);
+                    c(message);
                 }
                 catch
                 {
@@ -1199,7 +1198,7 @@ namespace AiMouseKeyTest
             {
                 try
                 {
-                    cb(line);
+                    cb(message);
                 }
                 catch
                 {
@@ -1292,7 +1291,7 @@ namespace AiMouseKeyTest
                     Info("枚举 " + ShortUuid(service.Uuid) + " 暂时 "
                         + (result == null ? "timeout" : result.Status.ToString())
                         + "，200ms 后重试（" + (attempt + 1) + "/5）");
-                    System.Threading.Thread.Sleep(200);
+                    Thread.Sleep(200);
                 }
                 if (result == null || result.Status != GattCommunicationStatus.Success || result.Characteristics == null)
                 {
@@ -1563,8 +1562,7 @@ namespace AiMouseKeyTest
             }
 
             // 先释放 GATT 服务，再释放 Session 和设备
-            List<GattDeviceService> services;
-            services = new List<GattDeviceService>(gattServices);
+            List<GattDeviceService> services = new List<GattDeviceService>(gattServices);
             gattServices.Clear();
             foreach (var s in services)
             {
